@@ -3,7 +3,6 @@ using System;
 using System.Xml.XPath;
 using System.Windows;
 using System.Windows.Forms;
-using ninjatrader_connectme_4_x;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.DrawingTools;

@@ -1,7 +1,6 @@
 #pragma warning disable
 using System;
 using System.Xml.XPath;
-using ninjatrader_connectme_4_x;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.AddOns;

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.XPath;
-using ninjatrader_connectme_4_x;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.AddOns;

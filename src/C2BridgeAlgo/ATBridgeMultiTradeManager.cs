@@ -1598,6 +1598,7 @@ namespace C2BridgeAlgo
 
         internal static void showException(Exception ex)
         {
+            showException(ex, true);
         }
     }
 }

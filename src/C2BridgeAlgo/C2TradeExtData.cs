@@ -1,6 +1,5 @@
 #pragma warning disable
 using System.Xml.XPath;
-using ninjatrader_connectme_4_x;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.AddOns;
