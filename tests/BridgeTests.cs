@@ -99,10 +99,7 @@ namespace C2Bridge.Tests
         [Fact]
         public void PositionSyncClosesTheRemotePositionAndOpensTheLocalOne()
         {
-            string sError;
-            mService.submitSignal("key-1", "42", "BTO", 3, "@ESH5", "future", "DAY", out sError);
-            mManager.meTradingType = TradingType.BasedOnPositions;
-            grantLogin();
+            holdRemoteLongInPositionMode();
             mAccount.ApplyFill(mES, OrderAction.Sell, 1, TimeInForce.Day);
             Assert.Equal(new[] { "STC 3 @ESH5 future DAY", "STO 1 @ESH5 future DAY" }, signals(3).Skip(1));
         }
@@ -110,10 +107,7 @@ namespace C2Bridge.Tests
         [Fact]
         public void PositionSyncSendsTheDifferenceOnTheSameSide()
         {
-            string sError;
-            mService.submitSignal("key-1", "42", "BTO", 3, "@ESH5", "future", "DAY", out sError);
-            mManager.meTradingType = TradingType.BasedOnPositions;
-            grantLogin();
+            holdRemoteLongInPositionMode();
             mAccount.ApplyFill(mES, OrderAction.Buy, 5, TimeInForce.Day);
             Assert.Equal("BTO 2 @ESH5 future DAY", signals(2)[1]);
             mAccount.ApplyFill(mES, OrderAction.Sell, 4, TimeInForce.Day);
@@ -129,6 +123,14 @@ namespace C2Bridge.Tests
             Assert.True(waitFor(() => mTradeData.mExtOrdersDataTraded.Count > 0
                 && mTradeData.mExtOrdersDataTraded[0].mC2DataOrders[0].meOrderState == OrderState.Rejected));
             Assert.Contains("Unknown system id 99", mTradeData.mExtOrdersDataTraded[0].mC2DataOrders[0].msSyncComment);
+        }
+
+        private void holdRemoteLongInPositionMode()
+        {
+            string sError;
+            mService.submitSignal("key-1", "42", "BTO", 3, "@ESH5", "future", "DAY", out sError);
+            mManager.meTradingType = TradingType.BasedOnPositions;
+            grantLogin();
         }
 
         /// <summary>

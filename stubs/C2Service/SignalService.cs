@@ -27,6 +27,14 @@ namespace C2Service
         public string msStatus = "";
     }
 
+    public class ServiceTrade
+    {
+        public string msSymbol = "";
+        public string msSide = "";
+        public int mnOpened;
+        public int mnClosed;
+    }
+
     public class ServiceSystem
     {
         public string msID = "";
@@ -148,31 +156,30 @@ namespace C2Service
 
         private void listen()
         {
-            while (true)
+            while (mListener.IsListening)
             {
-                HttpListenerContext context;
                 try
                 {
-                    context = mListener.GetContext();
+                    HttpListenerContext context = mListener.GetContext();
+                    string sAnswer;
+                    try
+                    {
+                        lock (mSystems)
+                            sAnswer = answer(context.Request);
+                    }
+                    catch (Exception ex)
+                    {
+                        sAnswer = error("Service error", ex.Message);
+                    }
+                    byte[] data = Encoding.UTF8.GetBytes(sAnswer);
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(data, 0, data.Length);
+                    context.Response.Close();
                 }
                 catch (Exception)
                 {
-                    return;
+                    // The service was stopped, or the caller went away.
                 }
-                string sAnswer;
-                try
-                {
-                    lock (mSystems)
-                        sAnswer = answer(context.Request);
-                }
-                catch (Exception ex)
-                {
-                    sAnswer = error("Service error", ex.Message);
-                }
-                byte[] data = Encoding.UTF8.GetBytes(sAnswer);
-                context.Response.ContentType = "application/json";
-                context.Response.OutputStream.Write(data, 0, data.Length);
-                context.Response.Close();
             }
         }
 
@@ -182,9 +189,12 @@ namespace C2Service
             if (request.HttpMethod == "POST")
                 using (StreamReader reader = new StreamReader(request.InputStream))
                     body = mSerializer.DeserializeObject(reader.ReadToEnd()) as Dictionary<string, object>;
-            string sAPIKey = request.HttpMethod == "POST" ? body["apikey"] as string : request.QueryString["apikey"];
-            string sSystemID = request.HttpMethod == "POST" ? body.ContainsKey("systemid") ? body["systemid"] as string : null : request.QueryString["systemid"];
+            // A POST carries its parameters in the body, a GET in the query.
+            Func<string, string> parameter = sName => body.ContainsKey(sName) ? body[sName] as string : request.QueryString[sName];
+            string sAPIKey = parameter("apikey");
+            string sSystemID = parameter("systemid");
             string sError;
+            ServiceSystem system = findSystem(sAPIKey, sSystemID, out sError);
 
             switch (request.Url.Segments.Last())
             {
@@ -207,23 +217,20 @@ namespace C2Service
                         return error("Signal refused. ", sError);
                     return toJson(new JsonObject("ok", "1", "signalid", sSignalID, "comments", "Signal " + sSignalID + " traded"));
                 case "requestTradesOpen":
-                    ServiceSystem tradedSystem = findSystem(sAPIKey, sSystemID, out sError);
-                    if (tradedSystem == null)
+                    if (system == null)
                         return error("Request refused. ", sError);
-                    return toJson(new JsonObject("ok", "1", "response", openTrades(tradedSystem)));
+                    return toJson(new JsonObject("ok", "1", "response", openTrades(system)));
                 case "retrieveSignalsAll":
-                    ServiceSystem signalSystem = findSystem(sAPIKey, sSystemID, out sError);
-                    if (signalSystem == null)
+                    if (system == null)
                         return error("Request refused. ", sError);
-                    IEnumerable<ServiceSignal> signals = signalSystem.mSignals;
+                    IEnumerable<ServiceSignal> signals = system.mSignals;
                     DateTime start, end;
                     if (request.QueryString["filter_type"] == "time_posted"
                         && DateTime.TryParse(request.QueryString["filter_date_time_start"], out start)
                         && DateTime.TryParse(request.QueryString["filter_date_time_end"], out end))
                         signals = signals.Where(s => s.mPostedTime >= start && s.mPostedTime <= end);
                     return toJson(new JsonObject("ok", "1", "response",
-                        signals.Select(s => (object)new JsonObject("signal_id", s.msID, "status", s.msStatus, "action", s.msAction,
-                            "quant", s.mnQuantity, "symbol", s.msSymbol)).ToList()));
+                        signals.Select(s => (object)new JsonObject("signal_id", s.msID, "status", s.msStatus)).ToList()));
             }
             return error("Unknown request", request.Url.AbsolutePath);
         }
@@ -234,38 +241,25 @@ namespace C2Service
         /// </summary>
         private static List<object> openTrades(ServiceSystem system)
         {
-            List<JsonObject> trades = new List<JsonObject>();
-            Dictionary<string, int[]> quantities = new Dictionary<string, int[]>();
+            List<ServiceTrade> trades = new List<ServiceTrade>();
             foreach (ServiceSignal signal in system.mSignals.Where(s => s.msStatus == "traded"))
             {
-                int[] openedClosed;
-                quantities.TryGetValue(signal.msSymbol, out openedClosed);
+                ServiceTrade trade = trades.FirstOrDefault(t => t.msSymbol == signal.msSymbol);
                 if (signal.msAction == "BTO" || signal.msAction == "STO")
                 {
-                    if (openedClosed == null)
-                    {
-                        quantities[signal.msSymbol] = openedClosed = new int[2];
-                        trades.Add(new JsonObject("symbol", signal.msSymbol, "long_or_short", signal.msAction == "BTO" ? "long" : "short"));
-                    }
-                    openedClosed[0] += signal.mnQuantity;
+                    if (trade == null)
+                        trades.Add(trade = new ServiceTrade { msSymbol = signal.msSymbol, msSide = signal.msAction == "BTO" ? "long" : "short" });
+                    trade.mnOpened += signal.mnQuantity;
                 }
-                else if (openedClosed != null)
+                else if (trade != null)
                 {
-                    openedClosed[1] += signal.mnQuantity;
-                    if (openedClosed[1] >= openedClosed[0])
-                    {
-                        quantities.Remove(signal.msSymbol);
-                        trades.RemoveAll(t => (string)t[0].Value == signal.msSymbol);
-                    }
+                    trade.mnClosed += signal.mnQuantity;
+                    if (trade.mnClosed >= trade.mnOpened)
+                        trades.Remove(trade);
                 }
             }
-            foreach (JsonObject trade in trades)
-            {
-                int[] openedClosed = quantities[(string)trade[0].Value];
-                trade.Insert(1, new KeyValuePair<string, object>("quant_opened", openedClosed[0]));
-                trade.Insert(2, new KeyValuePair<string, object>("quant_closed", openedClosed[1]));
-            }
-            return trades.Cast<object>().ToList();
+            return trades.Select(t => (object)new JsonObject("symbol", t.msSymbol, "quant_opened", t.mnOpened,
+                "quant_closed", t.mnClosed, "long_or_short", t.msSide)).ToList();
         }
 
         private string error(string sTitle, string sMessage)

@@ -6,9 +6,9 @@ using System.Collections.Generic;
 
 namespace NinjaTrader.Cbi
 {
-    public enum InstrumentType { Unknown, Future, Forex, Stock, Option }
+    public enum InstrumentType { Unknown, Future, Forex, Stock }
     public enum OrderAction { Buy, BuyToCover, Sell, SellShort }
-    public enum OrderType { Unknown, Market, Limit, StopMarket, StopLimit }
+    public enum OrderType { Unknown, Market }
     public enum OrderState { Unknown, Accepted, Working, Filled, Rejected }
     public enum TimeInForce { Day, Gtc }
     public enum MarketPosition { Flat, Long, Short }

@@ -4,7 +4,7 @@ using System.Windows;
 
 namespace NinjaTrader.NinjaScript
 {
-    public enum State { SetDefaults, Configure, Active, Terminated }
+    public enum State { SetDefaults, Configure, Terminated }
 
     public abstract class AddOnBase
     {
