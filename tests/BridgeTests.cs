@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using C2BridgeAlgo;
 using C2Service;
@@ -112,6 +113,22 @@ namespace C2Bridge.Tests
             Assert.Equal("BTO 2 @ESH5 future DAY", signals(2)[1]);
             mAccount.ApplyFill(mES, OrderAction.Sell, 4, TimeInForce.Day);
             Assert.Equal("STC 4 @ESH5 future DAY", signals(3)[2]);
+        }
+
+        [Fact]
+        public void ForcedSyncClosesTheRemotePositionWhenFlatLocally()
+        {
+            grantLogin();
+            mAccount.ApplyFill(mES, OrderAction.Buy, 2, TimeInForce.Day);
+            signals(1);
+            Assert.True(waitFor(() => mTradeData.mExtOrdersDataTraded[0].mC2DataOrders[0].meOrderState == OrderState.Filled));
+            mManager.stopTimers();
+            mAccount.ApplyFill(mES, OrderAction.Sell, 2, TimeInForce.Day);
+
+            // The Yes answer to the alert on an unconfirmed signal.
+            object bResynced = typeof(ATBridgeMultiTradeManager).GetMethod("addOneTimOnlyPositionUpdate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mManager, null);
+            Assert.True((bool)bResynced);
+            Assert.Equal("STC 2 @ESH5 future DAY", signals(2)[1]);
         }
 
         [Fact]

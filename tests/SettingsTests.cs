@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using C2BridgeAlgo;
 using Xunit;
 
@@ -19,11 +20,13 @@ namespace C2Bridge.Tests
             Assert.Empty(tradesData);
 
             tradesData.Add(new ATBridgeTradeData { msNTAccount = "Sim101", msNTStrategy = ATBridgeTradeData.msNTStrategyAny, msC2APIKey = "key-1", msC2StrategyID = "42" });
+            tradesData.Add(new ATBridgeTradeData { msNTAccount = "Sim102", msC2APIKey = "key-2", msC2StrategyID = "43" });
             ATBridgeXMLFiler.setC2ConnectionData(tradesData, ATBridgeMultiTradeManager.msFilePathNameBridgeSettings);
             List<ATBridgeTradeData> loaded = new List<ATBridgeTradeData>();
             ATBridgeXMLFiler.getC2ConnectionData(loaded, ATBridgeMultiTradeManager.msFilePathNameBridgeSettings);
 
-            ATBridgeTradeData trade = Assert.Single(loaded);
+            Assert.Equal(new[] { "Sim101", "Sim102" }, loaded.Select(t => t.msNTAccount));
+            ATBridgeTradeData trade = loaded[0];
             Assert.Equal("Sim101", trade.msNTAccount);
             Assert.Equal(ATBridgeTradeData.msNTStrategyAny, trade.msNTStrategy);
             Assert.Equal("key-1", trade.msC2APIKey);

@@ -261,6 +261,8 @@ namespace C2BridgeAlgo
                 }
 
                 mbOrderFillingExpected = false;
+                // The confirmed fill completes the sync state that the send left waiting.
+                computeSyncState(mOrderFillingExpectedData.mOwnerExtOrderData);
             }
 
             if (mbRefreshingExtDataNeeded)
@@ -316,16 +318,24 @@ namespace C2BridgeAlgo
                     break;
                 }
             }
-            // With no local position on the instrument, the resync fails and the bridge stays
-            // blocked.
-            if (ntPosition == null)
-                return false;
-
-
             ATBridgeExtDataPosition ntPosData = new ATBridgeExtDataPosition();
-            ntPosData.mInstrument = ntPosition.Instrument;
-            ntPosData.meMarketPosition = ntPosition.MarketPosition;
-            ntPosData.mnQuantity = ntPosition.Quantity;
+            // A flat instrument has no local position. It is synced as flat, with the instrument
+            // of its last execution, so the remote position gets closed.
+            if (ntPosition == null)
+            {
+                for (int nIndex = mOrderFillingExpectedTradeData.mNTAccount.Executions.Count - 1; nIndex >= 0 && ntPosData.mInstrument == null; nIndex--)
+                    if (mOrderFillingExpectedTradeData.mNTAccount.Executions[nIndex].Instrument.FullName == mOrderFillingExpectedData.msInstrument)
+                        ntPosData.mInstrument = mOrderFillingExpectedTradeData.mNTAccount.Executions[nIndex].Instrument;
+                if (ntPosData.mInstrument == null)
+                    return false;
+                ntPosData.meMarketPosition = MarketPosition.Flat;
+            }
+            else
+            {
+                ntPosData.mInstrument = ntPosition.Instrument;
+                ntPosData.meMarketPosition = ntPosition.MarketPosition;
+                ntPosData.mnQuantity = ntPosition.Quantity;
+            }
 
             ATBridgeC2DataPosition c2PosData = new ATBridgeC2DataPosition();
             c2PosData.meInstrumentType = ntPosData.mInstrument.MasterInstrument.InstrumentType;
@@ -866,8 +876,15 @@ namespace C2BridgeAlgo
                 HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse;
                 if (webResponse != null)
                 {
-                    eRequestError = evaluateResponseAndGetDataAllSystems(tradeData, webResponse);
-                    webResponse.Close();
+                    // The response is closed even when reading it throws.
+                    try
+                    {
+                        eRequestError = evaluateResponseAndGetDataAllSystems(tradeData, webResponse);
+                    }
+                    finally
+                    {
+                        webResponse.Close();
+                    }
                 }
                 else
                     eRequestError = eErrorStatus.LoginNoConnection;
@@ -938,8 +955,16 @@ namespace C2BridgeAlgo
 
                     HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse;
                     string sResponseValue = "";
-                    bool bAcceptedSignal = evaluateResponseAndGetData(webResponse, "signalid", out sResponseValue, out orderData.msSyncComment);
-                    webResponse.Close();
+                    bool bAcceptedSignal;
+                    // The response is closed even when reading it throws.
+                    try
+                    {
+                        bAcceptedSignal = evaluateResponseAndGetData(webResponse, "signalid", out sResponseValue, out orderData.msSyncComment);
+                    }
+                    finally
+                    {
+                        webResponse.Close();
+                    }
 
                     if (meTradingType == TradingType.BasedOnPositions)
                     {

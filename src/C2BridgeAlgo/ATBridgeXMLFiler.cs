@@ -93,6 +93,7 @@ public class ATBridgeXMLFiler
 
         public static void getC2ConnectionData(List<ATBridgeTradeData> tradesData, string sConfigFileName)
         {
+            ATBridgeXMLFiler xmlFiler = null;
             try
             {
                 ATBridgeTradeData ATTrade = null;
@@ -100,7 +101,7 @@ public class ATBridgeXMLFiler
                 // therefore leaves it empty.
                 tradesData.Clear();
 
-                ATBridgeXMLFiler xmlFiler = new ATBridgeXMLFiler(sConfigFileName, true);
+                xmlFiler = new ATBridgeXMLFiler(sConfigFileName, true);
                 XmlAttribute attr = null;
                 // The XPath "C2Settings" matches only a root element with that exact name.
                 XmlNode C2Settings = xmlFiler.mDoc.SelectSingleNode("C2Settings");
@@ -115,9 +116,10 @@ public class ATBridgeXMLFiler
                         // Start for each Itemlist
                         foreach (XmlNode node in node1.ChildNodes)
                         {
-                            // Itemlist entries without a Name attribute are ignored. Unknown names
-                            // fall through the checks below and are ignored as well.
-                            if ((attr = node.Attributes["Name"]) == null) continue;
+                            // Text and comment nodes, and Itemlist entries without a Name
+                            // attribute, are ignored. Unknown names fall through the checks below
+                            // and are ignored as well.
+                            if (node.Attributes == null || (attr = node.Attributes["Name"]) == null) continue;
                             // Switch depending on Name Attribute
                             if (attr.Value == "NTAccount")
                             {
@@ -149,16 +151,16 @@ public class ATBridgeXMLFiler
                         }  // End next  foreach (XmlNode node in node1.ChildNodes)
                         // add it to list
                         tradesData.Add(ATTrade);
-                        break;
                     }
                 }
-                // close() is skipped if an exception is thrown earlier, which leaves the reader
-                // open.
                 xmlFiler.close();
             }
             catch (Exception _e)
             {
                 ATBridgeMultiTradeManager.showException(_e, true);
+                // The reader is closed on this path too, so the file is not held open.
+                if (xmlFiler != null)
+                    xmlFiler.close();
             }
         }
 

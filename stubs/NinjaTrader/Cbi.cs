@@ -96,7 +96,8 @@ namespace NinjaTrader.Cbi
 
         /// <summary>
         /// Fills an order of the account: records the execution, updates the position on the
-        /// instrument, then raises ExecutionUpdate and PositionUpdate.
+        /// instrument, then raises ExecutionUpdate and PositionUpdate. A position that goes flat
+        /// leaves Positions.
         /// </summary>
         public Execution ApplyFill(Instrument instrument, OrderAction action, int quantity, TimeInForce timeInForce)
         {
@@ -122,6 +123,8 @@ namespace NinjaTrader.Cbi
             Executions.Add(execution);
             position.MarketPosition = after > 0 ? MarketPosition.Long : after < 0 ? MarketPosition.Short : MarketPosition.Flat;
             position.Quantity = Math.Abs(after);
+            if (after == 0)
+                Positions.Remove(position);
 
             ExecutionUpdate?.Invoke(this, new ExecutionEventArgs { Execution = execution, ExecutionId = Guid.NewGuid().ToString(), MarketPosition = position.MarketPosition });
             PositionUpdate?.Invoke(this, new PositionEventArgs { Position = position, MarketPosition = position.MarketPosition, Quantity = position.Quantity });

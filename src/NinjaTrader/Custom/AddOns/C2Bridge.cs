@@ -112,6 +112,8 @@ namespace NinjaTrader.Custom.AddOns
             catch (SystemException ex)
             {
                 string msg = ex.Message;
+                ATBridgeMultiTradeManager.showException(ex);
+                MessageBox.Show(msg, "C2Bridge");
             }
         }
 
