@@ -320,12 +320,12 @@ namespace C2BridgeAlgo
             }
             ATBridgeExtDataPosition ntPosData = new ATBridgeExtDataPosition();
             // A flat instrument has no local position. It is synced as flat, with the instrument
-            // of its last execution, so the remote position gets closed.
+            // of its executions, so the remote position gets closed.
             if (ntPosition == null)
             {
-                for (int nIndex = mOrderFillingExpectedTradeData.mNTAccount.Executions.Count - 1; nIndex >= 0 && ntPosData.mInstrument == null; nIndex--)
-                    if (mOrderFillingExpectedTradeData.mNTAccount.Executions[nIndex].Instrument.FullName == mOrderFillingExpectedData.msInstrument)
-                        ntPosData.mInstrument = mOrderFillingExpectedTradeData.mNTAccount.Executions[nIndex].Instrument;
+                foreach (Execution ntExecution in mOrderFillingExpectedTradeData.mNTAccount.Executions)
+                    if (ntExecution.Instrument.FullName == mOrderFillingExpectedData.msInstrument)
+                        ntPosData.mInstrument = ntExecution.Instrument;
                 if (ntPosData.mInstrument == null)
                     return false;
                 ntPosData.meMarketPosition = MarketPosition.Flat;
