@@ -126,7 +126,7 @@ namespace C2Bridge.Tests
             mAccount.ApplyFill(mES, OrderAction.Sell, 2, TimeInForce.Day);
 
             // The Yes answer to the alert on an unconfirmed signal.
-            object bResynced = typeof(ATBridgeMultiTradeManager).GetMethod("addOneTimOnlyPositionUpdate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mManager, null);
+            object bResynced = typeof(ATBridgeMultiTradeManager).GetMethod("addOneTimeOnlyPositionUpdate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mManager, null);
             Assert.True((bool)bResynced);
             Assert.Equal("STC 2 @ESH5 future DAY", signals(2)[1]);
         }

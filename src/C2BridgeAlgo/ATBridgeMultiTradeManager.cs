@@ -179,7 +179,7 @@ namespace C2BridgeAlgo
 
 
         // constructors 
-        public ATBridgeMultiTradeManager(NinjaTrader.Custom.AddOns.C2Bridge pStrategy, string sAppDataFolder)
+        public ATBridgeMultiTradeManager(NinjaTrader.Custom.AddOns.C2Bridge pAddOn, string sAppDataFolder)
         {
             msFilePathNameBridgeSettings = sAppDataFolder + "C2Settings.xml";
             msFilePathNameBridgeErrorsLog = sAppDataFolder + "C2BridgeErrorsLogs.txt";
@@ -240,7 +240,7 @@ namespace C2BridgeAlgo
                         mbExecutingCommand = false;
                         return;
                     }
-                    mbBridgeBlocked = !addOneTimOnlyPositionUpdate();
+                    mbBridgeBlocked = !addOneTimeOnlyPositionUpdate();
                     mbExecutingCommand = false;
                     return;
                 }
@@ -307,7 +307,7 @@ namespace C2BridgeAlgo
             return;
         }
 
-        private bool addOneTimOnlyPositionUpdate()
+        private bool addOneTimeOnlyPositionUpdate()
         {
             Position ntPosition = null;
             foreach (Position ntPos in mOrderFillingExpectedTradeData.mNTAccount.Positions)
@@ -381,13 +381,13 @@ namespace C2BridgeAlgo
 
             tradeData.mbUpdateNeeded = true;
             ATBridgeExtDataPosition extData = null;
-            foreach (ATBridgeExtDataPosition extData2 in tradeData.mpUpdatedExtPositionsData)
+            foreach (ATBridgeExtDataPosition queuedData in tradeData.mpUpdatedExtPositionsData)
             {
                 // Positions are matched by Instrument reference, so there is one pending record
                 // per instrument.
-                if (extData2.mInstrument == e.Position.Instrument)
+                if (queuedData.mInstrument == e.Position.Instrument)
                 {
-                    extData = extData2;
+                    extData = queuedData;
                     break;
                 }
             }
@@ -420,13 +420,13 @@ namespace C2BridgeAlgo
 
             tradeData.mbUpdateNeeded = true;
             ATBridgeExtDataExecution extData = null;
-            foreach (ATBridgeExtDataExecution extData2 in tradeData.mpUpdatedExtExecutionsData)
+            foreach (ATBridgeExtDataExecution queuedData in tradeData.mpUpdatedExtExecutionsData)
             {
                 // Repeated reports of the same execution id are ignored, so each execution is sent
                 // only once.
-                if (extData2.msExecutionId == e.ExecutionId)
+                if (queuedData.msExecutionId == e.ExecutionId)
                 {
-                    extData = extData2;
+                    extData = queuedData;
                     break;
                 }
             }
@@ -820,7 +820,7 @@ namespace C2BridgeAlgo
                 sNeededResponsesNames.Add("licenseCurrentlyValid");
                 sNeededResponsesNames.Add("autoLaunchURL");
                 List<string> sNeededResponsesValues;
-                evaluateResponseAndGetDataArray2(webResponse, sNeededResponsesNames, out sNeededResponsesValues);
+                evaluateResponseAndGetDataObject(webResponse, sNeededResponsesNames, out sNeededResponsesValues);
                 webResponse.Close();
 
                 // The values are indexed by their position in the names list: ok must be "1",
@@ -1083,8 +1083,8 @@ namespace C2BridgeAlgo
                 webRequestStr += "&filter_type=time_posted";
                 // The window reaches two hours either side so the post time is still covered after
                 // conversion to Eastern time and any clock skew.
-                webRequestStr += "&filter_date_time_start=" + getDateTimeFormated(orderData.mTime.AddHours(-2));
-                webRequestStr += "&filter_date_time_end=" + getDateTimeFormated(System.DateTime.Now.AddHours(2));
+                webRequestStr += "&filter_date_time_start=" + getDateTimeFormatted(orderData.mTime.AddHours(-2));
+                webRequestStr += "&filter_date_time_end=" + getDateTimeFormatted(System.DateTime.Now.AddHours(2));
 
                 addLogC2RequestsResponses(webRequestStr + System.Environment.NewLine + System.Environment.NewLine, false, true);
 
@@ -1298,7 +1298,7 @@ namespace C2BridgeAlgo
             return bSuccess;
         }
 
-        private bool evaluateResponseAndGetDataArray2(WebResponse response, List<string> sNeededResponsesNames, out List<string> sNeededResponsesValues)
+        private bool evaluateResponseAndGetDataObject(WebResponse response, List<string> sNeededResponsesNames, out List<string> sNeededResponsesValues)
         {
             sNeededResponsesValues = new List<string>();
 
@@ -1612,13 +1612,13 @@ namespace C2BridgeAlgo
             return null;
         }
 
-        private string getDateTimeFormated(DateTime dt)
+        private string getDateTimeFormatted(DateTime dt)
         {
             // Times are converted to Eastern time for the service's filter parameters. This
             // assumes a Windows zone id, and FindSystemTimeZoneById throws if the zone is missing.
             TimeZoneInfo easternZone = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
-            DateTime e_dateTime = TimeZoneInfo.ConvertTimeFromUtc(dt.ToUniversalTime(), easternZone);
-            return e_dateTime.ToString("yyyy-MM-dd HH:mm:ss");
+            DateTime easternDateTime = TimeZoneInfo.ConvertTimeFromUtc(dt.ToUniversalTime(), easternZone);
+            return easternDateTime.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
         internal static void showException(Exception ex)
