@@ -56,10 +56,10 @@ public class ATBridgeXMLFiler
                     }
                 }
             }
-            catch (Exception _e)
+            catch (Exception ex)
             {
                 // Errors are reported and not rethrown. mDoc may then be only partly loaded.
-                ATBridgeMultiTradeManager.showException(_e, true);
+                ATBridgeMultiTradeManager.showException(ex, true);
             }
         }
 
@@ -84,9 +84,9 @@ public class ATBridgeXMLFiler
                 // The document is released here, so the instance cannot be used after close().
                 mDoc = null;
             }
-            catch (Exception _e)
+            catch (Exception ex)
             {
-                ATBridgeMultiTradeManager.showException(_e, true);
+                ATBridgeMultiTradeManager.showException(ex, true);
             }
         }
 
@@ -96,7 +96,7 @@ public class ATBridgeXMLFiler
             ATBridgeXMLFiler xmlFiler = null;
             try
             {
-                ATBridgeTradeData ATTrade = null;
+                ATBridgeTradeData trade = null;
                 // The list is cleared before the file is opened. A missing or unreadable file
                 // therefore leaves it empty.
                 tradesData.Clear();
@@ -108,13 +108,13 @@ public class ATBridgeXMLFiler
                 if (C2Settings != null)
                 {
                     // Start for each C2ConnectionData
-                    foreach (XmlNode node1 in C2Settings.ChildNodes)
+                    foreach (XmlNode connectionNode in C2Settings.ChildNodes)
                     {
                         // Text, comment and other unrelated child nodes are skipped.
-                        if (node1 == null || node1.Name != "C2ConnectionData") continue;
-                        ATTrade = new ATBridgeTradeData();
+                        if (connectionNode == null || connectionNode.Name != "C2ConnectionData") continue;
+                        trade = new ATBridgeTradeData();
                         // Start for each Itemlist
-                        foreach (XmlNode node in node1.ChildNodes)
+                        foreach (XmlNode node in connectionNode.ChildNodes)
                         {
                             // Text and comment nodes, and Itemlist entries without a Name
                             // attribute, are ignored. Unknown names fall through the checks below
@@ -126,38 +126,38 @@ public class ATBridgeXMLFiler
                                 // A missing Value attribute leaves the field at the
                                 // ATBridgeTradeData default.
                                 if ((attr = node.Attributes["Value"]) != null)
-                                    ATTrade.msNTAccount = attr.Value;
+                                    trade.msNTAccount = attr.Value;
                                 continue; // ==> next node
                             }
                             else if (attr.Value == "NTStrategy")
                             {
                                 if ((attr = node.Attributes["Value"]) != null)
-                                    ATTrade.msNTStrategy = attr.Value;
+                                    trade.msNTStrategy = attr.Value;
                                 continue; // ==> next node
                             }
                             else if (attr.Value == "C2APIKey")
                             {
                                 if ((attr = node.Attributes["Value"]) != null)
-                                    ATTrade.msC2APIKey = attr.Value;
+                                    trade.msC2APIKey = attr.Value;
                                 continue; // ==> next node
                             }
                             else if (attr.Value == "C2SystemId")
                             {
                                 // The file's "C2SystemId" entry is stored in msC2StrategyID.
                                 if ((attr = node.Attributes["Value"]) != null)
-                                    ATTrade.msC2StrategyID = attr.Value;
+                                    trade.msC2StrategyID = attr.Value;
                                 continue; // ==> next node
                             }
-                        }  // End next  foreach (XmlNode node in node1.ChildNodes)
+                        }  // End next  foreach (XmlNode node in connectionNode.ChildNodes)
                         // add it to list
-                        tradesData.Add(ATTrade);
+                        tradesData.Add(trade);
                     }
                 }
                 xmlFiler.close();
             }
-            catch (Exception _e)
+            catch (Exception ex)
             {
-                ATBridgeMultiTradeManager.showException(_e, true);
+                ATBridgeMultiTradeManager.showException(ex, true);
                 // The reader is closed on this path too, so the file is not held open.
                 if (xmlFiler != null)
                     xmlFiler.close();
@@ -207,8 +207,8 @@ public class ATBridgeXMLFiler
                         // One C2ConnectionData element is written per trade, each with four
                         // Itemlist children (Name/Value pairs) that getC2ConnectionData reads
                         // back.
-                        XmlNode msNode = xmlFiler.mDoc.CreateElement("C2ConnectionData");
-                        if (msNode != null)
+                        XmlNode connectionNode = xmlFiler.mDoc.CreateElement("C2ConnectionData");
+                        if (connectionNode != null)
                         {
                             for (int i = 0, n = parm.Count; i < n; i++) // etc. NTAccount, NTStrategy, ...
                             {
@@ -225,10 +225,10 @@ public class ATBridgeXMLFiler
                                     if ((attr = node.Attributes["Value"]) != null)
                                         attr.Value = data[i];
 
-                                    msNode.AppendChild(node);
+                                    connectionNode.AppendChild(node);
                                 }
                             }
-                            C2Settings.AppendChild(msNode);
+                            C2Settings.AppendChild(connectionNode);
                         }
                     }
                 }
@@ -237,9 +237,9 @@ public class ATBridgeXMLFiler
                 // left unchanged.
                 xmlFiler.close();
             }
-            catch (Exception _e)
+            catch (Exception ex)
             {
-                ATBridgeMultiTradeManager.showException(_e, true);
+                ATBridgeMultiTradeManager.showException(ex, true);
             }
         }
     }
