@@ -22,7 +22,7 @@ namespace NinjaTrader.Custom.AddOns
     /// </summary>
     public class C2Bridge : AddOnBase
     {
-        private	NTMenuItem			               mpC2bi                   = null;
+        private	NTMenuItem			               mpC2MenuItem             = null;
         private NTMenuItem			                existingMenuItem		= null;
         private ATBridgeMultiTradeManager           mpC2TradeManager        = null;
         private string                              msAppDataPath           = "";
@@ -57,32 +57,32 @@ namespace NinjaTrader.Custom.AddOns
             if (existingMenuItem == null) 
                 return;
 
-            mpC2bi = new NTMenuItem
+            mpC2MenuItem = new NTMenuItem
             {
                 Header = "C2Bridge (Collective2)",
                 Style = Application.Current.TryFindResource("MainMenuItem") as Style
             };
             // The entry is inserted seven items before the end of the Tools menu. With fewer than
             // seven items, Insert gets a negative index and throws.
-            existingMenuItem.Items.Insert(existingMenuItem.Items.Count - 7, mpC2bi);
-            mpC2bi.Click  += mpC2bi_Click;
+            existingMenuItem.Items.Insert(existingMenuItem.Items.Count - 7, mpC2MenuItem);
+            mpC2MenuItem.Click  += mpC2MenuItem_Click;
         }
 
         protected override void OnWindowDestroyed(Window window)
         {
             // Cleanup runs only if an entry was added and it is still in the menu. The handler is
             // detached before removal so the item holds no reference back to this add-on.
-            if (mpC2bi == null || !(window is ControlCenter)) 
+            if (mpC2MenuItem == null || !(window is ControlCenter)) 
                 return;
 
-            if (existingMenuItem == null || !existingMenuItem.Items.Contains(mpC2bi)) 
+            if (existingMenuItem == null || !existingMenuItem.Items.Contains(mpC2MenuItem)) 
                 return;
-            mpC2bi.Click -= mpC2bi_Click;
-            existingMenuItem.Items.Remove(mpC2bi);
-            mpC2bi = null;
+            mpC2MenuItem.Click -= mpC2MenuItem_Click;
+            existingMenuItem.Items.Remove(mpC2MenuItem);
+            mpC2MenuItem = null;
         }
 
-        private void mpC2bi_Click(object sender, RoutedEventArgs e)
+        private void mpC2MenuItem_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -111,9 +111,8 @@ namespace NinjaTrader.Custom.AddOns
             }
             catch (SystemException ex)
             {
-                string msg = ex.Message;
                 ATBridgeMultiTradeManager.showException(ex);
-                MessageBox.Show(msg, "C2Bridge");
+                MessageBox.Show(ex.Message, "C2Bridge");
             }
         }
 
@@ -216,8 +215,7 @@ namespace NinjaTrader.Custom.AddOns
                 using (var stream = GetManifestResourceStream("AddOns.C2BridgeConnWndTabContent.xaml"))
                 {
                     if (stream == null) return null;
-                    var reader = new StreamReader(stream);
-                    if (!(System.Windows.Markup.XamlReader.Load(reader.BaseStream) is Page page)) return null;
+                    if (!(System.Windows.Markup.XamlReader.Load(stream) is Page page)) return null;
                     if (!(page.Content is DependencyObject content)) return null;
                     return content;
                 }
